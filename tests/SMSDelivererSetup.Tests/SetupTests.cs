@@ -69,6 +69,12 @@ namespace SMSDelivererSetup.Tests
                 },
                 transforms);
             Assert.Contains("property: SMSL1=إلغاء الأمر\n", arabic.Output);
+
+            // The removal texts of the incomplete-installation dialogs speak of removal, as SMSL5 and SMSL27 do.
+            SetupRun japanese = RunSetup(new Dictionary<string, string> { { "SMSDELIVERER_SETUP_LANG", "ja" } }, null);
+
+            Assert.Contains("property: SMSL12=SMS Deliverer が削除される前に", japanese.Output);
+            Assert.Contains("property: SMSL33=SMS Deliverer が削除される前に", japanese.Output);
         }
 
         [Theory]
