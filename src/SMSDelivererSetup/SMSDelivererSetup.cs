@@ -119,16 +119,13 @@ namespace SMSDelivererSetup
 
             StringBuilder sb = new StringBuilder(localized.Length + 256);
             string[] pairs = localized.Split('\u0002');
-            int sep;
-            string key;
-            string value;
             foreach (string pair in pairs)
             {
                 if (pair.Length == 0) continue;
-                sep = pair.IndexOf('\u0001');
+                int sep = pair.IndexOf('\u0001');
                 if (sep <= 0) continue;
-                key = pair.Substring(0, sep);
-                value = pair.Substring(sep + 1);
+                string key = pair.Substring(0, sep);
+                string value = pair.Substring(sep + 1);
                 if (sb.Length > 0) sb.Append(' ');
                 sb.Append(key).Append("=\"").Append(value).Append('"');
             }
